@@ -136,12 +136,12 @@ namespace CashPosCrystalUpdater
                         break;
                 }
 
-                if(version32 != "" && Uninstall32 == "")
+                if(version32 != "" && version32 != UpdateVersion && Uninstall32 == "")
                 {
                     LogErr(string.Format("Currently installed 32 bit installation does not match the scoped criteria. Version = {0}", version32));
                     return;
                 }
-                if (version64 != "" && Uninstall64 == "")
+                if (version64 != "" && version64 != UpdateVersion && Uninstall64 == "")
                 {
                     LogErr(string.Format("Currently installed 64 bit installation does not match the scoped criteria. Version = {0}", version64));
                     return;

@@ -90,11 +90,20 @@ public class UpdaterTests
     [Fact]
     public void LeavesConfigWithAssemblyBindingUnchanged()
     {
-        var config = "<configuration>\n<runtime><assemblyBinding xmlns=\"urn:schemas-microsoft-com:asm.v1\" /></runtime>\n</configuration>";
-        var (dir, _) = Run(config);
+        var config = "<configuration>\n<runtime><assemblyBinding xmlns=\"urn:schemas-microsoft-com:asm.v1\"><dependentAssembly>" +
+            "<assemblyIdentity name=\"{0}\" culture=\"neutral\" /></dependentAssembly></assemblyBinding></runtime>\n</configuration>";
+        var (dir, _) = Run(string.Format(config, "CrystalDecisions.Shared"));
 
-        Assert.Equal(config, File.ReadAllText(Path.Combine(dir, "CashPos", "CashPos.exe.config")));
+        Assert.Equal(string.Format(config, "CrystalDecisions.Shared"), File.ReadAllText(Path.Combine(dir, "CashPos", "CashPos.exe.config")));
         Assert.Contains("Config file already contains assembly binding", Log(dir));
+
+        // A binding for another assembly gains the Crystal redirects in the same runtime/assemblyBinding.
+        (dir, _) = Run(string.Format(config, "Newtonsoft.Json"));
+        var doc = new XmlDocument();
+        doc.Load(Path.Combine(dir, "CashPos", "CashPos.exe.config"));
+        Assert.Equal(1, doc.GetElementsByTagName("runtime").Count);
+        Assert.Equal(1, doc.GetElementsByTagName("assemblyBinding").Count);
+        Assert.Equal(17, doc.GetElementsByTagName("dependentAssembly").Count);
     }
 
     [Fact]
@@ -140,6 +149,8 @@ public class UpdaterTests
 
         Assert.Contains("There was an error, see log for details.", output);
         Assert.Contains("Exception: ", Log(dir));
+        Assert.Contains("Installation has not completed.", output);
+        Assert.DoesNotContain("CashPos started", output);
     }
 
     [Fact]

@@ -255,7 +255,7 @@ namespace CashPosCrystalUpdater
                 }
             } catch (Exception e){
                 Log("Exception: " + e.ToString());
-                Console.WriteLine("There was an error, see log for details.");
+                LogErr("There was an error, see log for details.");
             }
         }
 
@@ -266,7 +266,7 @@ namespace CashPosCrystalUpdater
             //32-bit
             using (RegistryKey view32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
             {
-                using (RegistryKey key = view32.OpenSubKey(@"SOFTWARE\WOW6432Node\SAP BusinessObjects\Crystal Reports for .NET Framework 4.0\Crystal Reports"))
+                using (RegistryKey key = view32.OpenSubKey(@"SOFTWARE\" + (Environment.Is64BitOperatingSystem ? @"WOW6432Node\" : "") + @"SAP BusinessObjects\Crystal Reports for .NET Framework 4.0\Crystal Reports"))
                 {
                     if (key != null)
                     {
@@ -328,11 +328,11 @@ namespace CashPosCrystalUpdater
             //  </dependentAssembly>
             //</assemblyBinding>
 
-            XmlElement runtime = xmlDoc.CreateElement("runtime");
-            XmlElement assemblyBinding = xmlDoc.CreateElement("assemblyBinding", "urn:schemas-microsoft-com:asm.v1");
+            XmlElement runtime = (XmlElement)xmlDoc.SelectSingleNode("//configuration/runtime") ?? xmlDoc.CreateElement("runtime");
+            XmlElement assemblyBinding = (XmlElement)runtime.GetElementsByTagName("assemblyBinding")[0] ?? xmlDoc.CreateElement("assemblyBinding", "urn:schemas-microsoft-com:asm.v1");
             assemblyBinding.SetAttribute("xmlns", "urn:schemas-microsoft-com:asm.v1");
 
-            if (xmlDoc.GetElementsByTagName("assemblyBinding").Count > 0)
+            if (xmlDoc.SelectNodes("//*[local-name()='assemblyIdentity'][starts-with(@name, 'CrystalDecisions.')]").Count > 0)
             {
                 Log("Config file already contains assembly binding");
             }

@@ -102,13 +102,13 @@ namespace CashPosCrystalUpdater
                 string install64 = string.Format("msiexec /i \"{0}\" {1}", CashPosInstaller64, quietmode);
 
                 //13.0.1
-                string uninstall32 = "msiexec /x {083988D7-BDA9-4244-983B-409A634BBC09} " + quietmode;
+                string uninstall32v13_0_1 = "msiexec /x {083988D7-BDA9-4244-983B-409A634BBC09} " + quietmode;
                 
                 //13.0.7
                 string uninstall32v13_0_7 = "msiexec /x {A5C0BFEA-E59D-4245-A970-81BC16232221} " + quietmode;
                 
                 //13.0.0.99
-                string uninstall64 = "msiexec /x {0441D301-5C34-4DC6-B7C8-0727344AA220} " + quietmode;
+                string uninstall64v13_0_0_99 = "msiexec /x {0441D301-5C34-4DC6-B7C8-0727344AA220} " + quietmode;
 
                 //13.0.10
                 string uninstall64v13_0_10 = "msiexec /x {9EFF1F10-990C-4DE8-A4C7-7EEE1952F159} " + quietmode;
@@ -119,7 +119,7 @@ namespace CashPosCrystalUpdater
                 switch(version32)
                 {
                     case "13.0.1":
-                        Uninstall32 = uninstall32;
+                        Uninstall32 = uninstall32v13_0_1;
                         break;
                     case "13.0.7":
                         Uninstall32 = uninstall32v13_0_7;
@@ -129,7 +129,7 @@ namespace CashPosCrystalUpdater
                 switch (version64)
                 {
                     case "13.0.0.99":
-                        Uninstall64 = uninstall64;
+                        Uninstall64 = uninstall64v13_0_0_99;
                         break;
                     case "13.0.10":
                         Uninstall64 = uninstall64v13_0_10;

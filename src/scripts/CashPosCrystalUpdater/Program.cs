@@ -476,11 +476,11 @@ namespace CashPosCrystalUpdater
         {
             try
             {
-                string LogPath = CashPosInstall + "CrystalUpdaterHasRun.txt";
+                string HasRunPath = CashPosInstall + "CrystalUpdaterHasRun.txt";
                 
-                FileInfo fInfo = new FileInfo(LogPath);
+                FileInfo fInfo = new FileInfo(HasRunPath);
 
-                if (!File.Exists(LogPath))
+                if (!File.Exists(HasRunPath))
                 {
                     using (StreamWriter sw = fInfo.CreateText())
                     {

@@ -15,7 +15,7 @@ namespace CashPosCrystalUpdater
         static string CashPosInstall = "";
         static string config_path = "CashPos.exe.config";
 
-        static string CompletetionMessage = "Installation Complete!";
+        static string CompletionMessage = "Installation Complete!";
         static string[] quiet_mode_install = new string[2] { "/qb", "/qn" };
         static string cashpos_startup = "CashPos.exe";
 
@@ -44,7 +44,7 @@ namespace CashPosCrystalUpdater
 
             Log("Exiting application");
             Console.WriteLine("");
-            Console.WriteLine(CompletetionMessage);
+            Console.WriteLine(CompletionMessage);
             Console.WriteLine("");
 
             if (HadErr)
@@ -468,7 +468,7 @@ namespace CashPosCrystalUpdater
             HadErr = true;
             Log(str);
             Console.WriteLine(str);
-            CompletetionMessage = "Installation has not completed.";
+            CompletionMessage = "Installation has not completed.";
         }
 
 
